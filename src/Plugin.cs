@@ -35,7 +35,7 @@ public sealed class Plugin : BasePlugin
         {
             // Removes any patches already applied, so a failed load leaves no partial patching
             // behind before the error is rethrown.
-            h.UnpatchSelf();
+            h.UnpatchAll(h.Id);
             throw;
         }
 
