@@ -8,7 +8,7 @@ new Plugin().Load();
 
 World world = new(userspace: true);
 var manager = world.RootSlot.AttachComponent<SettingManagersManager>();
-manager.SettingsPath = args.Length > 1 ? args[1] : "settings.json";
+if (args.Length > 1) manager.SettingsPath = args[1];
 manager.Load(new() { ActiveLocaleCode = args.Length > 0 ? args[0] : LocaleSettings.SystemLocale });
 
 var view = world.RootSlot.AddSlot("Settings").AttachComponent<RootCategoryView>();
