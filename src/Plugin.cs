@@ -25,17 +25,17 @@ public sealed class Plugin : BasePlugin
 
     public override void Load()
     {
-        var h = new Harmony(PluginGuid);
+        var harmony = new Harmony(PluginGuid);
 
         try
         {
-            h.PatchAll(typeof(Plugin).Assembly);
+            harmony.PatchAll(typeof(Plugin).Assembly);
         }
         catch
         {
             // Removes any patches already applied, so a failed load leaves no partial patching
             // behind before the error is rethrown.
-            h.UnpatchAll(h.Id);
+            harmony.UnpatchAll(harmony.Id);
             throw;
         }
 
@@ -64,8 +64,8 @@ internal static class SaveButton
 
         UIBuilder ui = new(root);
         RadiantUI_Constants.SetupBaseStyle(ui);
-        LocaleString source = Label(_status);
-        Button button = ui.Button(ref source);
+        LocaleString label = Label(_status);
+        Button button = ui.Button(ref label);
         button.Slot.Name = SlotName;
         // Keeps the button out of anything saved from this slot.
         button.Slot.PersistentSelf = false;
